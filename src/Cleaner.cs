@@ -381,8 +381,8 @@ static class Patch_VineCtx
             SpawnPool pool = default;
             try { pool = __instance.spawnPool; } catch { }
             // Reading spawnPool is guarded separately, so a failed read leaves the default pool,
-            // which maps to "Vines Jungle" unless the default is Thorns.
-            Ctx.Cat = pool == SpawnPool.Thorns ? "Vines Spiky" : "Vines Jungle";
+            // which maps to "Vines Jungle".
+            Ctx.Cat = pool == SpawnPool.SpikyVines ? "Vines Spiky" : "Vines Jungle";
         }
         catch { Ctx.Cat = "Vines Jungle"; }
     }

@@ -39,7 +39,7 @@ internal static class Core
         "Parachute", "CactusBall", "EarlyWorm", "Warp Compass", "AloeVera",
         "Backpack", "Basketball", "Beehive", "Binoculars", "Frisbee", "Frog",
         "FrogLegs", "Glizzy_CattailVariant", "Item_Coconut_half", "Item_Honeycomb",
-        "MagicBean", "Egg", "EggRaven", "NestEgg_Raven", "EggTurkey", "Snowball",
+        "MagicBean", "Egg", "EggRaven", "NestEgg_Raven", "NestEggRaven", "EggTurkey", "Snowball",
         "Strange Gem", "Torch",
         "Berrynana Peel Blue Variant", "Berrynana Peel Brown Variant", "Berrynana Peel Pink Variant",
         "Shroomberry_Blue", "Shroomberry_Green", "Shroomberry_Purple", "Shroomberry_Red",
@@ -187,9 +187,11 @@ internal static class Core
                     Obs.Raw($"[KLP-START] zuletzt benutztes Preset '{go}' geladen");
                     CatFile.LoadPreset(go);
                 }
-                else if (CatFile.LoadedFromFile)
+                // A weights file that was read counts as the user's own settings too, so its
+                // numbers are not reset to the default.
+                else if (CatFile.LoadedFromFile || Weights.Loaded)
                 {
-                    Obs.Raw("[KLP-START] kein Preset gewaehlt -> eigene gespeicherte Einstellungen aus categories.txt behalten (nicht ueberschrieben)");
+                    Obs.Raw("[KLP-START] kein Preset gewaehlt -> eigene gespeicherte Einstellungen aus categories.txt/items.txt behalten (nicht ueberschrieben)");
                 }
                 else
                 {

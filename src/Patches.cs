@@ -215,7 +215,9 @@ internal static class Patch_SpawnChance
             if (__instance == null) return;
             __state = __instance.baseSpawnChance;
             if (!Plugin.Active) return;
-            float spots = Cats.SpotsOf(Patch_AmountBase.CatOfSpawner(__instance));
+            string cat = Patch_AmountBase.CatOfSpawner(__instance);
+            if (Cats.IsVanilla(cat)) return;
+            float spots = Cats.SpotsOf(cat);
             if (spots == 1f) return;
             // Example: 0.4 × 2 gives 0.8, while 0.6 × 2 gives 1.2 and is clamped to 1.
             __instance.baseSpawnChance = Mathf.Clamp01(__state * spots);
