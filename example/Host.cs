@@ -76,5 +76,20 @@ public static class Host
         return tex;
     }
 
+    /// <summary>A spawner of the game's, with its spawn spots one metre apart.</summary>
+    public static T Spawner<T>(string name, SpawnPool pool, int spots) where T : Spawner
+    {
+        var spawner = new GameObject(name).AddComponent<T>();
+        spawner.spawnPool = pool;
+        for (int i = 0; i < spots; i++)
+        {
+            var spot = new GameObject("Spot" + i);
+            spot.transform.position = new Vector3(i, 0f, 0f);
+            spot.transform.parent = spawner.transform;
+            spawner.spawnSpots.Add(spot.transform);
+        }
+        return spawner;
+    }
+
     public static string NameOf(ushort id) { return ItemDatabase.TryGetItem(id, out var it) ? it.name : "id" + id; }
 }

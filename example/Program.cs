@@ -13,3 +13,8 @@ for (int i = 0; i < 3; i++) Engine.Frame();
 Console.WriteLine("loot pools after the game's build:");
 foreach (var pool in LootData.AllSpawnWeightData.OrderBy(p => (int)p.Key))
     Console.WriteLine("  pool " + (int)pool.Key + ": " + string.Join(", ", pool.Value.Select(r => Host.NameOf(r.Key) + "=" + r.Value)));
+
+// one more event of the game's: a luggage is opened
+var luggage = Host.Spawner<Luggage>("LuggageBig", Host.Luggage, 2);
+luggage.TrySpawnItems();
+Console.WriteLine("a luggage opened: " + string.Join(", ", UnityEngine.Object.FindObjectsOfType<Item>(false).Select(i => i.name)));

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Diagnostics;
 using System.IO;
 using BepInEx;
@@ -32,11 +34,31 @@ public abstract class HostTest
     {
         Paths.ConfigPath = NewFolder();
         PhotonNetwork.IsMasterClient = true;
+        PhotonNetwork.InRoom = false;
+        PhotonNetwork.CurrentRoom = null;
+        Ascents.currentAscent = 0;
+        foreach (var mb in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>(true))
+            if (mb.gameObject != Host.Loader) UnityEngine.Object.Destroy(mb.gameObject);
         Plugin.Enabled.Value = true;
         Plugin.Giga.Value = false;
         Plugin.SuperBean.Value = false;
         CatFile.ApplyDefault();
         LootData.PopulateLootData();
+    }
+
+    /// <summary>The items that the action brought into the scene, by name.</summary>
+    protected static List<string> NewItems(Action action)
+    {
+        var before = new HashSet<Item>(UnityEngine.Object.FindObjectsOfType<Item>(true));
+        action();
+        return UnityEngine.Object.FindObjectsOfType<Item>(true).Where(i => !before.Contains(i)).Select(i => i.name).ToList();
+    }
+
+    /// <summary>The tab's own list: every item at 0 but the given ones.</summary>
+    protected static void Only(string tab, params (string Name, int Weight)[] rows)
+    {
+        foreach (var n in Core.UiNames) Cats.Set(tab, n, 0);
+        foreach (var r in rows) Cats.Set(tab, r.Name, r.Weight);
     }
 
     protected static string NewFolder() { return Directory.CreateTempSubdirectory("seldavel-").FullName; }
