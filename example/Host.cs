@@ -45,8 +45,9 @@ public static class Host
         // not in any pool: the plugin offers them as extra items
         AddItem(20, "Stone");
         AddItem(21, "MagicBean").gameObject.AddComponent<MagicBean>();
-        AddItem(22, "Basketball").UIData.icon = Gradient(8);
-        AddItem(23, "Warpsketball");
+        var ball = Gradient(8);
+        AddItem(22, "Basketball").UIData.icon = ball;
+        AddItem(23, "Warpsketball").UIData.icon = ball;
         AddItem(24, "Backpack").gameObject.AddComponent<Backpack>();
         AddItem(25, "Beehive");
         AddItem(26, TfaTank);

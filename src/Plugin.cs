@@ -1096,13 +1096,14 @@ namespace SeldaVel
             catch (Exception e) { Log.LogError("[ELTATEC] DrawWindow: " + e); }
         }
 
-        /// <summary>Footer actions: save into the loaded preset, and apply the changes.</summary>
+        /// <summary>Footer actions: save into the loaded preset, the game's rarity, and apply the changes.</summary>
         void DrawFooter(float x0, float y, float w)
         {
             float bw = (w - 15) / 4f;
-            // The Save button is in slot 0 and Apply in slot 3 of the same four-slot split as the
-            // tab row.
+            // The Save button is in slot 0, Vanilla in slot 1 and Apply in slot 3 of the same
+            // four-slot split as the tab row.
             if (TintBtn(new Rect(x0, y, bw, LH), "Save/Overwrite preset", ColOn)) DoSave();
+            if (TintBtn(new Rect(x0 + (bw + 5), y, bw, LH), "Vanilla", ColOff)) DoVanilla();
             if (TintBtn(new Rect(x0 + 3 * (bw + 5), y, bw, LH), "Apply Changes", ColOrange)) DoReroll();
             GUI.Label(new Rect(x0, y + LH + 3, w, LH), _status ?? "", _sHead);
         }

@@ -42,6 +42,8 @@ public abstract class HostTest
         Plugin.Enabled.Value = true;
         Plugin.Giga.Value = false;
         Plugin.SuperBean.Value = false;
+        Plugin.SuperBeanCount.Value = 2;
+        Plugin.ShowIcons.Value = false;
         CatFile.ApplyDefault();
         LootData.PopulateLootData();
     }
