@@ -44,6 +44,7 @@ public abstract class HostTest
         Plugin.SuperBean.Value = false;
         Plugin.SuperBeanCount.Value = 2;
         Plugin.ShowIcons.Value = false;
+        Plugin.CleanupPerFrame.Value = 10;
         CatFile.ApplyDefault();
         LootData.PopulateLootData();
     }
