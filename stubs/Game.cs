@@ -150,7 +150,9 @@ public class Spawner : MonoBehaviour, ISpawner
     public SpawnMode spawnMode;
     public SpawnPool spawnPool;
     public List<Transform> spawnSpots = new();
+#pragma warning disable CS0414 // read by reflection
     private bool _hasTriedToSpawn;
+#pragma warning restore CS0414
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void TrySpawnItems()

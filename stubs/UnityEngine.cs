@@ -267,7 +267,7 @@ namespace UnityEngine
 
     public static class Random
     {
-        internal static readonly System.Random Rng = new();
+        private static readonly System.Random Rng = new();
         public static float Range(float min, float max) { return min + (float)Rng.NextDouble() * (max - min); }
         public static Vector3 onUnitSphere
         {
