@@ -67,8 +67,7 @@ public class CampfireTests : HostTest
 
     static Item Put(string name, float x, float y)
     {
-        var item = PhotonNetwork.InstantiateItemRoom(name, new Vector3(x, y, 0f), default, true).GetComponent<Item>();
-        return item;
+        return PhotonNetwork.InstantiateItemRoom(name, new Vector3(x, y, 0f), default, true).GetComponent<Item>();
     }
 
     /// <summary>
