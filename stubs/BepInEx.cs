@@ -106,7 +106,7 @@ namespace BepInEx.Configuration
             var entry = new ConfigEntry<T>(this, section, key, configDescription, defaultValue);
             if (_text.TryGetValue((section, key), out string saved))
             {
-                try { entry.Load(saved); } catch (FormatException) { }
+                try { entry.Load(saved); } catch (Exception) { }
             }
             Set(section, key, ConfigEntry<T>.Text(entry.Value));
             Save();
