@@ -145,12 +145,13 @@ namespace SeldaVel
         /// <summary>
         /// Every character that is not a letter, a digit, a space, '-' or '_' becomes '_'. The
         /// result is trimmed and cut to 40 characters, and null or blank input gives an empty
-        /// string.
+        /// string. A name the preset list shows is kept, since its file is already in the folder.
         /// </summary>
         private static string SafeName(string s)
         {
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
             string t, raw = (s ?? "").Trim();
+            if (PresetNames().Contains(raw)) return raw;
             for (int i = 0; i < raw.Length; i++)
             {
                 char c = raw[i];

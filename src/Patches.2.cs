@@ -278,11 +278,11 @@ namespace SeldaVel
                 if (extra <= 0) return;
 
                 int added = 0;
-                // Names of items already in the result, compared case-insensitively, so extras
-                // prefer prefabs not yet present.
+                // Prefab names of items already in the result (the "(Clone)" of an instance cut
+                // off), compared case-insensitively, so extras prefer prefabs not yet present.
                 HashSet<string> have = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
                 for (int i = 0; i < __result.Count; i++)
-                    try { Item it = __result[i] != null ? __result[i].GetComponent<Item>() : null; if (it != null) have.Add(it.gameObject.name); } catch { }
+                    try { Item it = __result[i] != null ? __result[i].GetComponent<Item>() : null; if (it != null) have.Add(it.gameObject.name.Replace("(Clone)", "")); } catch { }
 
                 for (int i = 0; i < extra; i++)
                 {
@@ -418,7 +418,7 @@ namespace SeldaVel
             {
                 if (__exception != null)
                 {
-                    if (__state.x > 0f) Postfix(__instance, __state);
+                    if (__state.x >= 0f) Postfix(__instance, __state);
                     else { Ctx.MixCat = null; Ctx.MixFixed = null; }
                 }
             }

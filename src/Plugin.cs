@@ -168,6 +168,8 @@ namespace SeldaVel
                 case 23: SetTheme(C(0.651f,0.694f,0.612f), C(0.286f,0.361f,0.243f), C(0.953f,0.965f,0.941f), C(0.714f,0.757f,0.678f), C(0.584f,0.631f,0.545f), C(0.114f,0.141f,0.098f), C(0.216f,0.290f,0.176f), C(0.965f,0.973f,0.957f), C(0.376f,0.412f,0.353f), C(0.333f,0.427f,0.278f), C(0.549f,0.588f,0.514f), C(0.471f,0.510f,0.435f)); break; // Moss
             }
         }
+        // the fills MakeTex made for the current styles
+        static readonly List<Texture2D> _texs = new List<Texture2D>();
         /// <summary>
         /// A 1x1 texture in a single colour, used as a flat fill by the styles. HideAndDontSave
         /// keeps it out of scene saving and scene unloads, so the styles keep their backgrounds
@@ -176,6 +178,7 @@ namespace SeldaVel
         static Texture2D MakeTex(Color c)
         {
             var t = new Texture2D(1, 1);
+            _texs.Add(t);
             t.SetPixel(0, 0, c);
             t.Apply();
             t.hideFlags = HideFlags.HideAndDontSave;
@@ -279,6 +282,10 @@ namespace SeldaVel
         // ------------------------------------------------------------------
         void InitStyles()
         {
+            // The fills of the styles being replaced go, and the dead-row style is built anew.
+            foreach (var old in _texs) Destroy(old);
+            _texs.Clear();
+            _sDead = null;
             var white = MakeTex(Color.white);
             // Resolved by OS family name; Unity falls back to its built-in font when the OS does not have it.
             Font vfont = null;
@@ -728,8 +735,9 @@ namespace SeldaVel
             {
                 if (!_show) return;
                 // A theme picked in Options only changes the config value. Here the colours are
-                // re-applied and the styles rebuilt on the next frame.
-                if (Theme != null && Theme.Value != ThemeIndex) { ApplyTheme(Theme.Value); _stylesReady = false; }
+                // re-applied and the styles rebuilt on the next frame. A value outside the table is
+                // stored as the Classic it falls back to.
+                if (Theme != null && Theme.Value != ThemeIndex) { ApplyTheme(Theme.Value); Theme.Value = ThemeIndex; _stylesReady = false; }
                 if (!_stylesReady) InitStyles();
                 // A fixed window id, so IMGUI keeps the same window (and its position and focus)
                 // from frame to frame.
@@ -1111,7 +1119,7 @@ namespace SeldaVel
         GUIStyle DeadName()
         {
             // Built lazily from _sName, so it keeps the font and padding _sName had when first
-            // used.
+            // used after the styles were built.
             if (_sDead == null)
             {
                 _sDead = new GUIStyle(_sName);
@@ -1345,7 +1353,7 @@ namespace SeldaVel
                     if (TintBtn(new Rect(pView.width - 430, py + 1, 100, 19), "Load", ColOn)) _status = CatFile.LoadPreset(presets[i]);
                     // overwrite ANY preset with the settings that are active right NOW ("Save as" only
                     // creates new names)
-                    if (TintBtn(new Rect(pView.width - 324, py + 1, 110, 19), "Overwrite", ColOff)) _status = CatFile.SavePreset(presets[i]);
+                    if (TintBtn(new Rect(pView.width - 324, py + 1, 110, 19), "Overwrite", ColOff)) { SaveMainFiles(); _status = CatFile.SavePreset(presets[i]); }
                     if (TintBtn(new Rect(pView.width - 208, py + 1, 100, 19), "Share", ColOrange)) _status = CatFile.ExportPreset(presets[i]);
                     if (TintBtn(new Rect(pView.width - 90, py + 1, 80, 19), "Delete", ColZero)) _status = CatFile.DeletePreset(presets[i]);
                 }
@@ -1382,8 +1390,7 @@ namespace SeldaVel
                 }
                 // The main files are written before the preset, the same order as in "Save as".
                 SaveMainFiles();
-                CatFile.SavePreset(scope);
-                _status = "saved into preset '" + scope + "'";
+                _status = CatFile.SavePreset(scope) == "preset save failed" ? "save failed" : "saved into preset '" + scope + "'";
             }
             catch (Exception e) { Log.LogError("[ELTATEC] DoSave: " + e); _status = "save failed"; }
         }

@@ -98,8 +98,12 @@ public class MenuTests : MenuTest
 
         ClickInRow("Mine 2", "Load");
         ShowsText("preset 'Mine 2' loaded");
+        Click("Presets  ▾");
+        ClickInRow("Rope", "10");
+        Click("Presets");
         ClickInRow("Mine 2   <- loaded", "Overwrite");
         ShowsText("preset 'Mine 2' saved");
+        Assert.Contains("Rope = 10", File.ReadAllText(Path.Combine(HostFolder, "SeldaVel_items.txt")));   // the main files too
         ClickInRow("Mine 2   <- loaded", "Delete");
         Assert.False(File.Exists(Path.Combine(HostFolder, "SeldaVel_preset_Mine 2.txt")));
         ClickInRow("Mine", "Load");
@@ -149,6 +153,11 @@ public class MenuTests : MenuTest
         Click(GUI.Drawn.Last(d => d.Kind == "TextField"), "abc");
         Assert.Equal(3000f, Plugin.BeanForce.Value);
 
+        Plugin.Theme.Value = 99;   // outside the table: Classic, with the styles built once
+        Engine.Frame();
+        int next = new Texture2D(1, 1).GetInstanceID() + 1;
+        Engine.Frame();
+        Assert.Equal(next, new Texture2D(1, 1).GetInstanceID());
         Click("Ocean");
         ShowsText("Colour scheme - Ocean");
         Assert.Contains("Theme = 3", File.ReadAllText(Path.Combine(HostFolder, Plugin.GUID + ".cfg")));
