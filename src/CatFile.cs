@@ -678,7 +678,7 @@ namespace SeldaVel
 
                     // domN stays -1 when no item list exists yet, which keeps the Default form
                     // off, because with no known items every row would count toward the rest.
-                    int domId = 0; int domN = -1;
+                    int domValue = 0; int domN = -1;
                     if (Core.NameOfId.Count > 0)
                     {
                         Dictionary<int, int> tally = new Dictionary<int, int>();
@@ -693,7 +693,7 @@ namespace SeldaVel
                             // On a tie the first value met in dictionary order wins, so which
                             // value becomes Default is not fixed when two values are equally
                             // common.
-                            if (kv.Value > domN) { domN = kv.Value; domId = kv.Key; }
+                            if (kv.Value > domN) { domN = kv.Value; domValue = kv.Key; }
                         }
                     }
 
@@ -706,7 +706,7 @@ namespace SeldaVel
                     int rest = 0;
                     foreach (string n in keys)
                     {
-                        if (vals[n] != domId || !Core.IdOfName.ContainsKey(n)) { rest++; }
+                        if (vals[n] != domValue || !Core.IdOfName.ContainsKey(n)) { rest++; }
                     }
 
                     // While tab defaults are still pending, vals was built from item values that
@@ -722,10 +722,10 @@ namespace SeldaVel
                     }
                     else if (domN > 0 && 1 + rest < all.Count)
                     {
-                        sb.AppendLine("Default = " + domId.ToString(CultureInfo.InvariantCulture));
+                        sb.AppendLine("Default = " + domValue.ToString(CultureInfo.InvariantCulture));
                         foreach (string n in keys)
                         {
-                            if (vals[n] != domId || !Core.IdOfName.ContainsKey(n))
+                            if (vals[n] != domValue || !Core.IdOfName.ContainsKey(n))
                             {
                                 sb.AppendLine(n + " = " + vals[n].ToString(CultureInfo.InvariantCulture));
                             }

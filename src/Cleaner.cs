@@ -79,7 +79,7 @@ internal static class Cleaner
 
             // Defaults to this fire's own position when no campfire leads into the previous
             // segment.
-            Vector3 fropos = ((Component)fire).transform.position;
+            Vector3 refPos = ((Component)fire).transform.position;
             // Bezug: das Feuer, das ins vorherige Segment fuehrte, falls vorhanden.
             try
             {
@@ -94,7 +94,7 @@ internal static class Cleaner
                     {
                         Campfire cf = o as Campfire;
                         if (cf == null || (int)cf.advanceToSegment != target) continue;
-                        fropos = ((Component)cf).transform.position;
+                        refPos = ((Component)cf).transform.position;
                         break;
                     }
                 }
@@ -104,13 +104,13 @@ internal static class Cleaner
             // Flips the normal to point towards the old-side fire, so a positive dot product later
             // means "old biome side"; if the reference lies within 5 m of the plane the sign is
             // unreliable, as the log warns.
-            float side = Vector3.Dot(fropos - wallPos, normal);
+            float side = Vector3.Dot(refPos - wallPos, normal);
             if (side < 0f) normal = -normal;
 
             Obs.Raw("[ELTATEC-WALL] wand='" + wall.name +
                 "' flaeche y=" + wallPos.y.ToString("0") +
                 " (ursprung y=" + wall.transform.position.y.ToString("0") +
-                ")  bezug y=" + fropos.y.ToString("0") +
+                ")  bezug y=" + refPos.y.ToString("0") +
                 "  groesse=" + _wallSize.x.ToString("0") + "x" + _wallSize.y.ToString("0") + "x" + _wallSize.z.ToString("0") +
                 "  normale=" + (normal.x != 0f ? "X" : (normal.y != 0f ? "Y" : "Z")) +
                 "  abstand-zur-ebene=" + side.ToString("0.0") +

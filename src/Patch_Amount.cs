@@ -162,7 +162,7 @@ namespace SeldaVel
 
                 // 2) Zusaetzliche Bohnen ueber den Spawnpunkten; der Mix-Wuerfel ist dabei ausgesetzt.
                 int want = Mathf.Clamp(Plugin.SuperBeanCount.Value, BEANS_MIN, BEANS_MAX);
-                int seasoned = 0;
+                int armed = 0;
                 string cat = Ctx.MixCat;
                 Ctx.MixCat = null;
                 // The finally puts the saved category back even when an instantiation throws.
@@ -181,14 +181,14 @@ namespace SeldaVel
                         var go = PhotonNetwork.InstantiateItemRoom("MagicBean", p, spot.rotation, true);
                         if (go == null) continue;
                         PhotonView pv = go.GetComponent<PhotonView>();
-                        if (pv != null && ArmBean(pv)) seasoned++;
+                        if (pv != null && ArmBean(pv)) armed++;
                     }
                 }
                 finally { Ctx.MixCat = cat; }
 
-                if (seasoned > 0 || fromLoot > 0)
+                if (armed > 0 || fromLoot > 0)
                 {
-                    Obs.Say("[ELTATEC-BEAN] " + seasoned + " Magic Bean(s) gelegt" +
+                    Obs.Say("[ELTATEC-BEAN] " + armed + " Magic Bean(s) gelegt" +
                               (fromLoot > 0 ? " (+" + fromLoot + " aus dem Loot)" : "") + " bei " +
                               (s.gameObject != null ? s.gameObject.name : "?") + " - sie pflanzen sich beim Aufkommen.");
                 }
@@ -207,17 +207,17 @@ namespace SeldaVel
             {
                 if (!Plugin.Active || !Plugin.RandomizePools.Value) return;
                 if (__instance == null) return;
-                bool isLug = Cats.IsCapybara(__instance);
+                bool isCapy = Cats.IsCapybara(__instance);
                 Luggage lug = __instance as Luggage;
                 // Nester: nur fuer Spawner, die weder Capybara noch Gepaeck sind.
-                string nest = (isLug || lug != null) ? null : Cats.NestCatOf(__instance);
+                string nest = (isCapy || lug != null) ? null : Cats.NestCatOf(__instance);
                 if (nest == null)
                 {
                     // Without a nest category, only capybaras and luggage that is not a
                     // RespawnChest go on.
-                    if (!isLug && (lug == null || lug is RespawnChest)) return;
+                    if (!isCapy && (lug == null || lug is RespawnChest)) return;
                 }
-                string cat = nest != null ? nest : (isLug ? "Capybara" : Cats.OfLuggage(lug));
+                string cat = nest != null ? nest : (isCapy ? "Capybara" : Cats.OfLuggage(lug));
                 if (Cats.IsVanilla(cat)) return;        // vanilla: NIE anfassen
                 // Luggage and capybara categories must also be in Cats.Custom; nest categories
                 // need not be.

@@ -100,16 +100,16 @@ internal static class Patch_CampfireSkipped
             {
                 var s = spawners[i];
                 if (s == null) continue;
-                var masterSp = s as Spawner;
-                var masterSi = s as SingleItemSpawner;
-                if (masterSp == null && masterSi == null) continue;
+                var spawner = s as Spawner;
+                var single = s as SingleItemSpawner;
+                if (spawner == null && single == null) continue;
                 if (s is Luggage) continue;
                 // Spawners already tried are skipped, as is any whose flag cannot be read. Single
                 // item spawners are tracked by instance id in Patch_SingleItem.Ran.
-                if (masterSp != null) { try { if ((bool)_tried.GetValue(masterSp)) continue; } catch { continue; } }
-                else if (Patch_SingleItem.Ran.Contains(masterSi.GetInstanceID())) continue;
+                if (spawner != null) { try { if ((bool)_tried.GetValue(spawner)) continue; } catch { continue; } }
+                else if (Patch_SingleItem.Ran.Contains(single.GetInstanceID())) continue;
                 // Campfire Food is left to the game
-                string cat = masterSp != null ? Patch_AmountBase.CatOfSpawner(masterSp) : Patch_SingleItem.CatOf(masterSi);
+                string cat = spawner != null ? Patch_AmountBase.CatOfSpawner(spawner) : Patch_SingleItem.CatOf(single);
                 if (string.Equals(cat, "Campfire Food", StringComparison.OrdinalIgnoreCase)) continue;
                 s.TrySpawnItems();
                 n++;

@@ -802,22 +802,22 @@ namespace SeldaVel
 
             // category tabs - ONE row per level, at most 8 per row.  A sub row lists its own
             // parent group on the left; root tabs show "▸" on the ones that have children.
-            var parentLabels = new[] { "Mesa", "Gloom", "Wall Object", "Beehive", "Capybara", "NestCaldera", "Guidebook-Pages", "Flare Box" };
-            var parentIds    = new[] { "Mesa", "Gloom", "Wall Object", "Beehive", "Capybara", "NestCaldera", "Guide Pages", "Flare Box" };
+            var parentKeys = new[] { "Mesa", "Gloom", "Wall Object", "Beehive", "Capybara", "NestCaldera", "Guidebook-Pages", "Flare Box" };
+            var parentShown    = new[] { "Mesa", "Gloom", "Wall Object", "Beehive", "Capybara", "NestCaldera", "Guide Pages", "Flare Box" };
 
             // A saved or leftover "Other" selection is sent to Global and the scroll is reset,
             // since no tab shows it.
             if (string.Equals(_cat, "Other", StringComparison.OrdinalIgnoreCase)) { _cat = "Global"; _scroll = Vector2.zero; }
 
             // OTHER row removed.  The id "Other" is mapped back to Global.
-            var catLabels = new[] { "Global", "Luggage", "Campfire", "Trees", "Bushes", "Vines", "Mushroom Clusters", "Shore" };
-            var catIds    = new[] { "Global", "Luggages", "Campfire", "Trees", "Bushes", "Vines", "Clusters", "Shore" };
+            var catKeys = new[] { "Global", "Luggage", "Campfire", "Trees", "Bushes", "Vines", "Mushroom Clusters", "Shore" };
+            var catShown    = new[] { "Global", "Luggages", "Campfire", "Trees", "Bushes", "Vines", "Clusters", "Shore" };
             var extras    = new string[0];
-            int rowMax = Mathf.Max(catLabels.Length,
-                                   Mathf.Max(parentLabels.Length, extras.Length));
+            int rowMax = Mathf.Max(catKeys.Length,
+                                   Mathf.Max(parentKeys.Length, extras.Length));
             // All root rows share one width based on the longest row. With 8 tabs and w = 1154:
             // (1154 − 21) / 8 ≈ 141.6 px.
-            float tabW2 = (w - (rowMax - 1) * 3) / rowMax;   // size from COUNT
+            float tabW = (w - (rowMax - 1) * 3) / rowMax;   // size from COUNT
 
             // --- detect which group (if any) we are currently inside
             string group = null;
@@ -835,11 +835,11 @@ namespace SeldaVel
             if (group != null)
             {
                 // inside a group: the "◀" jump, then the group's own tabs on one row
-                var rightGroups = Cats.KindsOf(group) ?? new string[0];
+                var kinds = Cats.KindsOf(group) ?? new string[0];
                 // One slot for the back button and one for the group's "all" tab, plus one per
                 // kind.
-                int rightN = rightGroups.Length + 2;
-                float rightW = Mathf.Min(tabW2, (w - (rightN - 1) * 3) / rightN);
+                int rightN = kinds.Length + 2;
+                float rightW = Mathf.Min(tabW, (w - (rightN - 1) * 3) / rightN);
                 var gParent = Cats.Parent(group);
                 // The back button goes to the parent group only when that parent has kinds of its
                 // own; otherwise it goes to Global.
@@ -848,12 +848,12 @@ namespace SeldaVel
                 {
                     _cat = haveBack ? gParent : "Global"; _scroll = Vector2.zero;
                 }
-                for (int i = 0; i <= rightGroups.Length; i++)
+                for (int i = 0; i <= kinds.Length; i++)
                 {
                     // A kind tab's key is "<group> <kind>". The first slot selects the group
                     // itself.
-                    string key = i == 0 ? group : group + " " + rightGroups[i - 1];
-                    string lbl = i == 0 ? Cats.GroupAllLabel(group) : rightGroups[i - 1];
+                    string key = i == 0 ? group : group + " " + kinds[i - 1];
+                    string lbl = i == 0 ? Cats.GroupAllLabel(group) : kinds[i - 1];
                     if (i > 0 && Cats.KindsOf(key) != null) lbl += " ▸";
                     bool sel = string.Equals(key, _cat, StringComparison.OrdinalIgnoreCase);
                     var tabRect = new Rect(x0 + (i + 1) * (rightW + 3), y, rightW, LH);
@@ -865,27 +865,27 @@ namespace SeldaVel
             }
             else
             {
-                for (int i = 0; i < catLabels.Length; i++)
+                for (int i = 0; i < catKeys.Length; i++)
                 {
-                    // The tab is selected by the catLabels entry, while the button shows the
-                    // catIds entry. The two arrays must stay in the same order.
-                    string key = catLabels[i];
+                    // The tab is selected by the catKeys entry, while the button shows the
+                    // catShown entry. The two arrays must stay in the same order.
+                    string key = catKeys[i];
                     bool sel = string.Equals(key, _cat, StringComparison.OrdinalIgnoreCase);
-                    string lbl = Cats.KindsOf(key) != null ? catIds[i] + " ▸" : catIds[i];
-                    var tabRect = new Rect(x0 + i * (tabW2 + 3), y, tabW2, LH);
+                    string lbl = Cats.KindsOf(key) != null ? catShown[i] + " ▸" : catShown[i];
+                    var tabRect = new Rect(x0 + i * (tabW + 3), y, tabW, LH);
                     if (TintBtn(tabRect,
                                 lbl, sel ? ColOn : ColOff)) { _cat = key; _scroll = Vector2.zero; }
                     StrikeIfVanilla(tabRect, lbl, key);
                 }
                 y += 25;
-                for (int i = 0; i < parentLabels.Length; i++)
+                for (int i = 0; i < parentKeys.Length; i++)
                 {
-                    // Same here: parentLabels holds the selection key and parentIds the text
+                    // Same here: parentKeys holds the selection key and parentShown the text
                     // shown.
-                    string key = parentLabels[i];
+                    string key = parentKeys[i];
                     bool sel = string.Equals(key, _cat, StringComparison.OrdinalIgnoreCase);
-                    string lbl = Cats.KindsOf(key) != null ? parentIds[i] + " ▸" : parentIds[i];
-                    var tabRect = new Rect(x0 + i * (tabW2 + 3), y, tabW2, LH);
+                    string lbl = Cats.KindsOf(key) != null ? parentShown[i] + " ▸" : parentShown[i];
+                    var tabRect = new Rect(x0 + i * (tabW + 3), y, tabW, LH);
                     if (TintBtn(tabRect,
                                 lbl, sel ? ColOn : ColOff)) { _cat = key; _scroll = Vector2.zero; }
                     StrikeIfVanilla(tabRect, lbl, key);
@@ -893,7 +893,7 @@ namespace SeldaVel
                 y += 25;
                 if (extras.Length > 0)
                 {
-                    float eW = tabW2;   // root-row width
+                    float eW = tabW;   // root-row width
                     for (int i = 0; i < extras.Length; i++)
                     {
                         string key = extras[i];
@@ -1000,14 +1000,14 @@ namespace SeldaVel
             // overflow back into a name search.
             bool numeric = q.Length > 0;
             for (int i = 0; i < q.Length; i++) if (q[i] < '0' || q[i] > '9') { numeric = false; break; }
-            int rarityWanted = 0;
-            if (numeric) numeric = int.TryParse(q, out rarityWanted);
+            int weightWanted = 0;
+            if (numeric) numeric = int.TryParse(q, out weightWanted);
             for (int i = 0; i < Core.UiNames.Count; i++)
             {
                 string nm = Core.UiNames[i];
                 bool keep;
                 if (q.Length == 0) keep = true;
-                else if (numeric) keep = Cats.Of(_cat, nm) == rarityWanted;
+                else if (numeric) keep = Cats.Of(_cat, nm) == weightWanted;
                 else keep = nm.IndexOf(q, StringComparison.OrdinalIgnoreCase) >= 0
                          || RowLabel(nm).IndexOf(q, StringComparison.OrdinalIgnoreCase) >= 0;
                 if (keep) visible.Add(nm);
@@ -1379,10 +1379,10 @@ namespace SeldaVel
             try
             {
                 // write into the loaded preset; with no preset selected, a name has to be given first
-                string scope = CatFile.SaveTarget();
+                string target = CatFile.SaveTarget();
                 // null means no preset is loaded. The Presets page is opened instead, and the
                 // reminder is shown there.
-                if (scope == null)
+                if (target == null)
                 {
                     _presetOpen = true; _needPresetName = true;
                     _status = "no preset selected - type a name under 'Save as' and press Save";
@@ -1390,7 +1390,7 @@ namespace SeldaVel
                 }
                 // The main files are written before the preset, the same order as in "Save as".
                 SaveMainFiles();
-                _status = CatFile.SavePreset(scope) == "preset save failed" ? "save failed" : "saved into preset '" + scope + "'";
+                _status = CatFile.SavePreset(target) == "preset save failed" ? "save failed" : "saved into preset '" + target + "'";
             }
             catch (Exception e) { Log.LogError("[ELTATEC] DoSave: " + e); _status = "save failed"; }
         }
