@@ -427,10 +427,10 @@ namespace SeldaVel
                         else if (string.Equals(key, "SuperBeanMode", StringComparison.OrdinalIgnoreCase))
                             Plugin.SuperBean.Value = ival != 0;
                         else if (string.Equals(key, "SuperBeanCount", StringComparison.OrdinalIgnoreCase))
-                            Plugin.SuperBeanCount.Value = Mathf.Clamp(ival, 1, 5);
+                            Plugin.SuperBeanCount.Value = Mathf.Clamp(ival, Patch_AmountBase.BEANS_MIN, Patch_AmountBase.BEANS_MAX);
                         else if (string.Equals(key, "BeanForce", StringComparison.OrdinalIgnoreCase))
                         {
-                            Plugin.BeanForce.Value = Mathf.Clamp(val, 0f, 3000f);
+                            Plugin.BeanForce.Value = Mathf.Clamp(val, 0f, Plugin.BEAN_FORCE_MAX);
                             // Clearing the cached text makes the displayed BeanForce be rebuilt
                             // from the new value.
                             Plugin._beanForceText = null;
@@ -466,19 +466,19 @@ namespace SeldaVel
                     // Older files stored 0 when "off" - that would now be
                     // taken literally as Multiplier = 0, i.e. the category
                     // loses all its items instead of keeping one.
-                    if (val >= 0.5f) { Cats.Amount[section] = Mathf.Clamp(Mathf.Round(val * 2f) / 2f, 0.5f, 10f); }
+                    if (val >= 0.5f) { Cats.Amount[section] = Mathf.Clamp(Mathf.Round(val * 2f) / 2f, 0.5f, Cats.SPOTS_MAX); }
                 }
                 else if (string.Equals(key, "Spots", StringComparison.OrdinalIgnoreCase))
                 {
                     // Spot values below 0.25 are skipped, which leaves the current value in place
                     // instead of storing an out-of-range one.
-                    if (val >= 0.25f) { Cats.Spots[section] = Cats.SnapSpots(val); }
+                    if (val >= Cats.SPOTS_MIN) { Cats.Spots[section] = Cats.SnapSpots(val); }
                 }
                 else if (string.Equals(key, "Default", StringComparison.OrdinalIgnoreCase))
                 {
                     // Defaults are collected first and applied only after the whole file is read,
                     // so the rows of every section are already known when the raises are resolved.
-                    pendingDef[section] = Mathf.Clamp(ival, 0, 20);
+                    pendingDef[section] = Mathf.Clamp(ival, 0, Cats.MAX_WEIGHT);
                 }
                 else
                 {
@@ -578,7 +578,7 @@ namespace SeldaVel
                 }
 
                 sb.AppendLine("[Settings]");
-                sb.AppendLine("SpotsWithLoot = " + Plugin.CountMul.Value.ToString("0.##", CultureInfo.InvariantCulture));
+                sb.AppendLine("SpotsWithLoot = " + Plugin.CountMul.Value.ToString(Cats.SPOTS_FMT, CultureInfo.InvariantCulture));
                 sb.AppendLine("GigaRandomize = " + (Plugin.Giga.Value ? "1" : "0"));
                 sb.AppendLine("SuperBeanMode = " + (Plugin.SuperBean.Value ? "1" : "0"));
                 sb.AppendLine("SuperBeanCount = " + Plugin.SuperBeanCount.Value.ToString(CultureInfo.InvariantCulture));
@@ -620,7 +620,7 @@ namespace SeldaVel
                     }
                     if (haveS)
                     {
-                        sb.AppendLine("Spots = " + gs.ToString("0.##", CultureInfo.InvariantCulture));
+                        sb.AppendLine("Spots = " + gs.ToString(Cats.SPOTS_FMT, CultureInfo.InvariantCulture));
                     }
                     foreach (string n in g)
                     {
@@ -653,7 +653,7 @@ namespace SeldaVel
                 float s;
                 if (Cats.Spots.TryGetValue(c, out s))
                 {
-                    sb.AppendLine("Spots = " + s.ToString("0.##", CultureInfo.InvariantCulture));
+                    sb.AppendLine("Spots = " + s.ToString(Cats.SPOTS_FMT, CultureInfo.InvariantCulture));
                 }
 
                 if (Cats.W.TryGetValue(c, out w))

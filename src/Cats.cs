@@ -517,10 +517,10 @@ namespace SeldaVel
         /// Scales a raw vanilla weight onto the 0 to MAX_WEIGHT range.
         internal static int ScaleVanilla(int raw)
         {
-            if (raw >= 100) return 20;
+            if (raw >= 100) return MAX_WEIGHT;
             if (raw >= 50) return 12;
             if (raw >= 35) return 8;
-            if (raw >= MAX_WEIGHT) return 5;
+            if (raw >= 20) return 5;
             if (raw >= 15) return 4;
             if (raw >= 6) return 2;
             if (raw >= 1) return 1;

@@ -140,7 +140,7 @@ namespace SeldaVel
                 // Force is the configured value clamped to 0..3000, and the spin is a random axis
                 // times 40.
                 pv.RPC("ApplyForceRPC", RpcTarget.AllBuffered,
-                    dir * Mathf.Clamp(Plugin.BeanForce.Value, 0f, 3000f),
+                    dir * Mathf.Clamp(Plugin.BeanForce.Value, 0f, Plugin.BEAN_FORCE_MAX),
                     UnityEngine.Random.onUnitSphere * 40f);
                 return true;
             }

@@ -210,9 +210,9 @@ namespace SeldaVel
 
             SuperBean      = Config.Bind("General", "SuperBeanMode", false, Hidden("Magic Beans from LUGGAGE grow into a vine. Without this switch they just lie on the ground."));
             // The range 1..5 matches the limits the Beans −/+ buttons enforce.
-            SuperBeanCount = Config.Bind("General", "SuperBeanCount", 2, new ConfigDescription("How many Magic Beans each piece of luggage drops.", new AcceptableValueRange<int>(1, 5), new object[] { "Hidden" }));
+            SuperBeanCount = Config.Bind("General", "SuperBeanCount", 2, new ConfigDescription("How many Magic Beans each piece of luggage drops.", new AcceptableValueRange<int>(Patch_AmountBase.BEANS_MIN, Patch_AmountBase.BEANS_MAX), new object[] { "Hidden" }));
             // Bound with the range 0..BEAN_FORCE_MAX. The Bean Force text field uses the same cap.
-            BeanForce      = Config.Bind("General", "BeanForce", 1300f, Hidden("How hard Magic Beans are launched out of luggage. ~ force x 0.02 = m/s.", new BepInEx.Configuration.AcceptableValueRange<float>(0f, BEAN_FORCE_MAX)));
+            BeanForce      = Config.Bind("General", "BeanForce", BEAN_FORCE_DEFAULT, Hidden("How hard Magic Beans are launched out of luggage. ~ force x 0.02 = m/s.", new BepInEx.Configuration.AcceptableValueRange<float>(0f, BEAN_FORCE_MAX)));
 
             Cleanup        = Config.Bind("Cleanup", "CleanupOnCampfire", true, Hidden("When a campfire is lit, deletes the items lying on the ground in the previous biome. Against the lag from high multipliers. Protected: held items, backpack contents, backpacks, items the run needs, everything near the fire and everything near a player."));
             CleanupKeepRadius = Config.Bind("Cleanup", "KeepRadius", 50f, Hidden("Radius in meters around the campfire AND around every living player in which nothing is deleted."));
@@ -963,18 +963,18 @@ namespace SeldaVel
                 if (Cats.HasSpots(_cat))
                 {
                     float sc = Cats.SpotsOf(_cat);
-                    GUI.Label(new Rect(x0, y, 150, LH), "Spots  x" + sc.ToString("0.##", CultureInfo.InvariantCulture), _sHead);
+                    GUI.Label(new Rect(x0, y, 150, LH), "Spots  x" + sc.ToString(Cats.SPOTS_FMT, CultureInfo.InvariantCulture), _sHead);
                     if (TintBtn(new Rect(x0 + 152, y, 24, LH), "−", ColOff))
                     {
                         // The spot step size comes from SpotsStep, starting from the current
                         // value.
                         Cats.SetSpots(_cat, Cats.SpotsStep(sc, -1));
-                        _status = _cat + ": spots x" + Cats.SpotsOf(_cat).ToString("0.##", CultureInfo.InvariantCulture);
+                        _status = _cat + ": spots x" + Cats.SpotsOf(_cat).ToString(Cats.SPOTS_FMT, CultureInfo.InvariantCulture);
                     }
                     if (TintBtn(new Rect(x0 + 180, y, 24, LH), "+", ColOn))
                     {
                         Cats.SetSpots(_cat, Cats.SpotsStep(sc, +1));
-                        _status = _cat + ": spots x" + Cats.SpotsOf(_cat).ToString("0.##", CultureInfo.InvariantCulture);
+                        _status = _cat + ": spots x" + Cats.SpotsOf(_cat).ToString(Cats.SPOTS_FMT, CultureInfo.InvariantCulture);
                     }
                     GUI.Label(new Rect(x0 + 210, y, w - 210, LH), nestTab ? "how often a nest actually holds an egg" : "how many trees/bushes carry anything (not luggage)", _sLabel);
                     y += 28;
@@ -1026,9 +1026,9 @@ namespace SeldaVel
             for (int q2 = 0; q2 < QuickSteps.Length; q2++)
             {
                 // The −1 entry becomes the top value, 20.
-                int qv = QuickSteps[q2] < 0 ? 20 : QuickSteps[q2];
+                int qv = QuickSteps[q2] < 0 ? Cats.MAX_WEIGHT : QuickSteps[q2];
                 // The 0 button is coloured as "zero", the 20 button as "on", the rest as neutral.
-                if (TintBtn(new Rect(cX0 + QUICK_X + q2 * QUICK_STEP, y, 28, LH), qv.ToString(), qv == 0 ? ColZero : qv >= 20 ? ColOn : ColOff)) DoAll(qv);
+                if (TintBtn(new Rect(cX0 + QUICK_X + q2 * QUICK_STEP, y, 28, LH), qv.ToString(), qv == 0 ? ColZero : qv >= Cats.MAX_WEIGHT ? ColOn : ColOff)) DoAll(qv);
             }
             y += TH + 13;
 
@@ -1088,8 +1088,8 @@ namespace SeldaVel
 
                 for (int q3 = 0; q3 < QuickSteps.Length; q3++)
                 {
-                    int qv = QuickSteps[q3] < 0 ? 20 : QuickSteps[q3];
-                    if (TintBtn(new Rect(cX + QUICK_X + q3 * QUICK_STEP, rowCY, 28, 19), qv.ToString(), qv == 0 ? ColZero : qv >= 20 ? ColOn : ColOff)) SetWeight(name, qv);
+                    int qv = QuickSteps[q3] < 0 ? Cats.MAX_WEIGHT : QuickSteps[q3];
+                    if (TintBtn(new Rect(cX + QUICK_X + q3 * QUICK_STEP, rowCY, 28, 19), qv.ToString(), qv == 0 ? ColZero : qv >= Cats.MAX_WEIGHT ? ColOn : ColOff)) SetWeight(name, qv);
                 }
 
                 // Zero-weight rows show "-" in place of 0.0%.
@@ -1135,7 +1135,7 @@ namespace SeldaVel
             try
             {
                 // Weights are always 0..20, so the −/+ buttons cannot go out of range.
-                v = Mathf.Clamp(v, 0, 20);
+                v = Mathf.Clamp(v, 0, Cats.MAX_WEIGHT);
                 Cats.Set(_cat, name, v);
                 // Reapply runs after every change. Each status line asks for Apply Changes, which
                 // is what DoReroll does.
@@ -1168,7 +1168,7 @@ namespace SeldaVel
                 {
                     string nm = Core.UiNames[i];
                     int cur = Cats.Of(_cat, nm);
-                    int nv = Mathf.Clamp(cur + delta, 0, 20);
+                    int nv = Mathf.Clamp(cur + delta, 0, Cats.MAX_WEIGHT);
                     // Only changed items are counted and written, so the status can report "all
                     // already at the limit" when nothing moved.
                     if (nv != cur) { Cats.Set(_cat, nm, nv); n++; }
@@ -1188,7 +1188,7 @@ namespace SeldaVel
                 foreach (var kv in Core.AllowedVanilla)
                     Cats.Set(_cat, Core.NameOfId[kv.Key], Cats.ScaleVanilla(kv.Value));
                 Core.Reapply();
-                _status = _cat + ": game rarity, mapped to 1-" + 20 + "   (press Apply Changes)";
+                _status = _cat + ": game rarity, mapped to 1-" + Cats.MAX_WEIGHT + "   (press Apply Changes)";
             }
             catch (Exception e) { Log.LogError("[ELTATEC] DoVanilla: " + e); }
         }
@@ -1247,12 +1247,12 @@ namespace SeldaVel
                 float bx = x0 + OPTBW + 8;
                 // Clamped when shown, so a config value outside 1..5 is displayed and stepped from
                 // inside that range.
-                int c = Mathf.Clamp(SuperBeanCount.Value, 1, 5);
+                int c = Mathf.Clamp(SuperBeanCount.Value, Patch_AmountBase.BEANS_MIN, Patch_AmountBase.BEANS_MAX);
                 GUI.Label(new Rect(bx, y, 90, LH), "Beans  " + c, _sHead);
                 if (TintBtn(new Rect(bx + 92, y, 24, LH), "−", ColOff))
-                { SuperBeanCount.Value = Mathf.Max(1, c - 1); _status = "beans per luggage: " + SuperBeanCount.Value; }
+                { SuperBeanCount.Value = Mathf.Max(Patch_AmountBase.BEANS_MIN, c - 1); _status = "beans per luggage: " + SuperBeanCount.Value; }
                 if (TintBtn(new Rect(bx + 120, y, 24, LH), "+", ColOn))
-                { SuperBeanCount.Value = Mathf.Min(5, c + 1); _status = "beans per luggage: " + SuperBeanCount.Value; }
+                { SuperBeanCount.Value = Mathf.Min(Patch_AmountBase.BEANS_MAX, c + 1); _status = "beans per luggage: " + SuperBeanCount.Value; }
 
                 // Filled from the setting only once, while the text is null. After that the typed
                 // text stays as it is (it is static), even if it does not parse.

@@ -57,7 +57,7 @@ namespace SeldaVel
             foreach (var extra in Core.ExtraItems)
                 if (string.Equals(extra, itemName, StringComparison.OrdinalIgnoreCase))
                     return 0;
-            return 1;
+            return DEFAULT_WEIGHT;
         }
 
         // The user's own file, in the in-game numbering (0-20).
