@@ -101,7 +101,7 @@ namespace SeldaVel
                 using (MemoryStream ms = new MemoryStream(
                         Convert.FromBase64String(code.Substring(SHARE_PREFIX.Length))))
                 using (GZipStream gz = new GZipStream(ms,
-                        System.IO.Compression.CompressionMode.Decompress))
+                        CompressionMode.Decompress))
                 using (StreamReader sr = new StreamReader(gz,
                         System.Text.Encoding.UTF8))
                     data = sr.ReadToEnd();
@@ -182,7 +182,7 @@ namespace SeldaVel
                     // The gzip stream must be disposed before ms.ToArray() is called, because only
                     // then is the final block written.
                     using (GZipStream gz = new GZipStream(ms,
-                            System.IO.Compression.CompressionMode.Compress))
+                            CompressionMode.Compress))
                     {
                         gz.Write(raw, 0, raw.Length);
                     }

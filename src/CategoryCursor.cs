@@ -19,7 +19,7 @@ namespace SeldaVel
                 if (Plugin.Instance == null || !Plugin.Instance.MenuCapturesInput()) return;
                 // Without focus, the cursor stays as the game set it, so it is not freed while the
                 // window is in the background.
-                if (!UnityEngine.Application.isFocused) return;
+                if (!Application.isFocused) return;
                 Cursor.lockState = CursorLockMode.None;
                 Cursor.visible = true;
             }

@@ -182,8 +182,7 @@ namespace SeldaVel
             {
                 MapHandler mh = Singleton<MapHandler>.Instance;
                 if (mh == null) return "?";
-                Segment s = mh.GetCurrentSegment();
-                return s.ToString();
+                return mh.GetCurrentSegment().ToString();
             }
             catch { return "?"; }
         }

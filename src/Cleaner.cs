@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Reflection;
 using BepInEx.Logging;
 using Photon.Pun;
@@ -45,7 +46,7 @@ internal static class Cleaner
             MapHandler mh = Singleton<MapHandler>.Instance;
             if (mh == null) return false;
             FieldInfo fiSeg = typeof(MapHandler).GetField("segments", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-            System.Collections.IList segs = fiSeg != null ? fiSeg.GetValue(mh) as System.Collections.IList : null;
+            IList segs = fiSeg != null ? fiSeg.GetValue(mh) as IList : null;
             if (segs == null) return false;
             // The old segment is the one before the fire's target segment; target 0 gives index -1
             // and the method fails.
@@ -79,12 +80,12 @@ internal static class Cleaner
 
             // Defaults to this fire's own position when no campfire leads into the previous
             // segment.
-            Vector3 refPos = ((Component)fire).transform.position;
+            Vector3 refPos = fire.transform.position;
             // Bezug: das Feuer, das ins vorherige Segment fuehrte, falls vorhanden.
             try
             {
                 FieldInfo fiAll = typeof(Campfire).GetField("ALL_CAMPFIRES", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static);
-                var arr = fiAll != null ? fiAll.GetValue(null) as System.Collections.IEnumerable : null;
+                var arr = fiAll != null ? fiAll.GetValue(null) as IEnumerable : null;
                 if (arr != null)
                 {
                     // Looks for the fire whose target is the previous segment, i.e. the fire that
@@ -94,7 +95,7 @@ internal static class Cleaner
                     {
                         Campfire cf = o as Campfire;
                         if (cf == null || (int)cf.advanceToSegment != target) continue;
-                        refPos = ((Component)cf).transform.position;
+                        refPos = cf.transform.position;
                         break;
                     }
                 }
@@ -141,7 +142,7 @@ internal static class Cleaner
             if (mh == null) return false;
             FieldInfo fiSeg = typeof(MapHandler).GetField("segments", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
             if (fiSeg == null) return false;
-            System.Collections.IList segs = fiSeg.GetValue(mh) as System.Collections.IList;
+            IList segs = fiSeg.GetValue(mh) as IList;
             if (segs == null) return false;
             if (index < 0 || index >= segs.Count) return false;
             object s = segs[index];
@@ -189,7 +190,7 @@ internal static class Cleaner
             // it later.
             TryGetSegmentParent((int)fire.advanceToSegment - 1, out GameObject oldParent);
 
-            Plugin.Instance.StartCoroutine(Run(((Component)fire).transform.position,
+            Plugin.Instance.StartCoroutine(Run(fire.transform.position,
                 haveBounds, oldBiome, haveNew, newBiome, haveWall, wallPos, wallN, oldParent));
         }
         catch (Exception e)
@@ -222,7 +223,7 @@ internal static class Cleaner
         float waited = Time.realtimeSinceStartup - t0;
 
         int deleted = 0, prot = 0, above = 0, near = 0, current = 0, foreign = 0, noPv = 0, errored = 0;
-        var doomed = new System.Collections.Generic.List<Item>();
+        var doomed = new List<Item>();
         var collectSw = System.Diagnostics.Stopwatch.StartNew();
 
         try
@@ -234,7 +235,7 @@ internal static class Cleaner
             float floor = firePos.y - depth;
             float r2 = r * r;
 
-            var spieler = new System.Collections.Generic.List<Vector3>();
+            var spieler = new List<Vector3>();
             try
             {
                 foreach (Character p in Character.AllCharacters)
@@ -249,7 +250,7 @@ internal static class Cleaner
             {
                 FieldInfo fiAll = typeof(Campfire).GetField(
                     "ALL_CAMPFIRES", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static);
-                var arr = fiAll != null ? fiAll.GetValue(null) as System.Collections.IEnumerable : null;
+                var arr = fiAll != null ? fiAll.GetValue(null) as IEnumerable : null;
                 if (arr != null)
                 {
                     var fires = new System.Text.StringBuilder("[ELTATEC-FIRES]");
@@ -265,7 +266,7 @@ internal static class Cleaner
             }
             catch (Exception e) { Plugin.Log.LogError("[ELTATEC] fires: " + e.Message); }
 
-            var items = new System.Collections.Generic.List<Item>(
+            var items = new List<Item>(
                 UnityEngine.Object.FindObjectsOfType<Item>(true));
             // Runs backwards over a snapshot from FindObjectsOfType(true), so inactive items in
             // the disabled old segment are also found.
@@ -278,8 +279,8 @@ internal static class Cleaner
                     // Anything not lying on the ground, such as carried or held items, counts as
                     // protected.
                     if (it.itemState != ItemState.Ground) { prot++; continue; }
-                    if (((Component)it).GetComponent<Backpack>() != null) { prot++; continue; }
-                    if (IsProtectedName(((Component)it).gameObject.name)) { prot++; continue; }
+                    if (it.GetComponent<Backpack>() != null) { prot++; continue; }
+                    if (IsProtectedName(it.gameObject.name)) { prot++; continue; }
 
                     Vector3 p = it.transform.position;
 
@@ -302,7 +303,7 @@ internal static class Cleaner
                     }
                     if (playerNear) { near++; continue; }
 
-                    PhotonView pv = ((Component)it).GetComponent<PhotonView>();
+                    PhotonView pv = it.GetComponent<PhotonView>();
                     // Only the owner of a PhotonView can network-destroy it, so items without a
                     // view or owned by another client are left alone.
                     if (pv == null) { noPv++; continue; }
@@ -331,10 +332,10 @@ internal static class Cleaner
                 // Vor Destroy erneut pruefen: noch am Boden und noch unser.
                 if (it != null && it.itemState == ItemState.Ground)
                 {
-                    PhotonView pv = ((Component)it).GetComponent<PhotonView>();
+                    PhotonView pv = it.GetComponent<PhotonView>();
                     if (pv != null && pv.IsMine) ok = true;
                 }
-                if (ok) { PhotonNetwork.Destroy(((Component)it).gameObject); deleted++; }
+                if (ok) { PhotonNetwork.Destroy(it.gameObject); deleted++; }
             }
             catch { }
             // Yields after every perFrame deletions; with perFrame 10, 25 items take three frames.

@@ -61,7 +61,7 @@ namespace SeldaVel
 
         /// <summary>Beobachten: jeder NICHT erkannte Spawner gibt Name+Eltern+Segment her.
         /// Pro Spawner nur einmal je Segment.</summary>
-        static readonly System.Collections.Generic.HashSet<string> _restSeen = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+        static readonly HashSet<string> _restSeen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         static void NoteRest(Spawner s)
         {
             try
@@ -280,7 +280,7 @@ namespace SeldaVel
                 int added = 0;
                 // Prefab names of items already in the result (the "(Clone)" of an instance cut
                 // off), compared case-insensitively, so extras prefer prefabs not yet present.
-                HashSet<string> have = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+                HashSet<string> have = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 for (int i = 0; i < __result.Count; i++)
                     try { Item it = __result[i] != null ? __result[i].GetComponent<Item>() : null; if (it != null) have.Add(it.gameObject.name.Replace("(Clone)", "")); } catch { }
 

@@ -45,10 +45,10 @@ namespace SeldaVel
             return "Other";
         }
 
-        private static readonly System.Collections.Generic.HashSet<string> _seen = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+        private static readonly HashSet<string> _seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         /// <summary>IDs der EINZEL-Spawner, die in diesem Level schon gelaufen sind
         /// (egal welche Kategorie).</summary>
-        internal static readonly System.Collections.Generic.HashSet<int> Ran = new System.Collections.Generic.HashSet<int>();
+        internal static readonly HashSet<int> Ran = new HashSet<int>();
         /// <summary>Prefabs, die nie angefasst werden.</summary>
         internal static readonly HashSet<string> NeverTouch =
             new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "Scorpion", "Frog" };

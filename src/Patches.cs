@@ -95,7 +95,6 @@ internal static class Patch_CampfireSkipped
             var spawners = campfireRoot.GetComponentsInChildren<ISpawner>();
             if (spawners == null) return;
             Cats.NoteAtCampfire(campfireRoot);
-            int n = 0;
             for (int i = 0; i < spawners.Length; i++)
             {
                 var s = spawners[i];
@@ -112,7 +111,6 @@ internal static class Patch_CampfireSkipped
                 string cat = spawner != null ? Patch_AmountBase.CatOfSpawner(spawner) : Patch_SingleItem.CatOf(single);
                 if (string.Equals(cat, "Campfire Food", StringComparison.OrdinalIgnoreCase)) continue;
                 s.TrySpawnItems();
-                n++;
             }
         }
         catch (Exception e) { Plugin.Log.LogError("[KLP] campfire skipped: " + e); }
@@ -166,7 +164,7 @@ internal static class Patch_PopulateLootData
                 // this pool.
                 map[pool] = own;
                 stamped++;
-                if (cat == "Other") Cats.NoteOther(pool.ToString() + " (pool)");
+                if (cat == "Other") Cats.NoteOther(pool + " (pool)");
                 Obs.Say($"[KLP-POOL] {pool} ({cat}): {t.Count} -> {own.Count} possible kinds, drawn fresh per spawner");
             }
             Obs.Raw($"[KLP-POOL] {stamped} Pool(s) neu belegt.");

@@ -212,7 +212,7 @@ namespace SeldaVel
             // The range 1..5 matches the limits the Beans −/+ buttons enforce.
             SuperBeanCount = Config.Bind("General", "SuperBeanCount", 2, new ConfigDescription("How many Magic Beans each piece of luggage drops.", new AcceptableValueRange<int>(Patch_AmountBase.BEANS_MIN, Patch_AmountBase.BEANS_MAX), new object[] { "Hidden" }));
             // Bound with the range 0..BEAN_FORCE_MAX. The Bean Force text field uses the same cap.
-            BeanForce      = Config.Bind("General", "BeanForce", BEAN_FORCE_DEFAULT, Hidden("How hard Magic Beans are launched out of luggage. ~ force x 0.02 = m/s.", new BepInEx.Configuration.AcceptableValueRange<float>(0f, BEAN_FORCE_MAX)));
+            BeanForce      = Config.Bind("General", "BeanForce", BEAN_FORCE_DEFAULT, Hidden("How hard Magic Beans are launched out of luggage. ~ force x 0.02 = m/s.", new AcceptableValueRange<float>(0f, BEAN_FORCE_MAX)));
 
             Cleanup        = Config.Bind("Cleanup", "CleanupOnCampfire", true, Hidden("When a campfire is lit, deletes the items lying on the ground in the previous biome. Against the lag from high multipliers. Protected: held items, backpack contents, backpacks, items the run needs, everything near the fire and everything near a player."));
             CleanupKeepRadius = Config.Bind("Cleanup", "KeepRadius", 50f, Hidden("Radius in meters around the campfire AND around every living player in which nothing is deleted."));
@@ -568,7 +568,7 @@ namespace SeldaVel
                 return tex;
             }
             catch { return null; }
-            finally { UnityEngine.Object.Destroy(copy); }
+            finally { Destroy(copy); }
         }
 
         // drawn fallback when no basketball icon can be read: a blue ball with three glowing seams
@@ -750,14 +750,13 @@ namespace SeldaVel
         {
             try
             {
-            float x0 = 8, headerCol;
+            float x0 = 8;
             float w = _win.width - 16;   // breathing room at the right edge
             float y = 4;
 
             GUI.Label(new Rect(x0, y, w, TH), "SeldaVel  ·  " + VERSION, _sTitle);
-            headerCol = w;
             // X in the title bar closes the menu
-            if (TintBtn(new Rect(x0 + headerCol - 24, y + 3, 21, 20), "X", ColClose))
+            if (TintBtn(new Rect(x0 + w - 24, y + 3, 21, 20), "X", ColClose))
             {
                 _show = false;
                 return;

@@ -14,8 +14,8 @@ namespace SeldaVel
 
         // "Shown" is the DISPLAY alias only. Keys of User stay the raw
         // internal names.
-        static readonly System.Collections.Generic.Dictionary<string, string> Shown =
-            new System.Collections.Generic.Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase)
+        static readonly Dictionary<string, string> Shown =
+            new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         { { "ClimbingSpike", "Piton" }, { "FireWood", "Stick" }, { "Clusterberry_UNUSED", "Clusterberry Green" }, { "HealingPuffShroom", "Remedy Fungus" }, { "Mushroom Glow", "Weird Shroom" }, { "Shell Big", "Conch" }, { "Frisbee", "Flying Disc" }, { "Item_Coconut_half", "Coconut Half" }, { "Item_Honeycomb", "Honeycomb" }, { "ScoutCookies_Vanilla", "Scout Cookies" }, { "Glizzy_CattailVariant", "Glizzy Cattail" }, { "EggRaven", "Raven Egg" }, { "NestEgg_Raven", "Nest Egg Raven" }, { "NestEggRaven", "Nest Egg Raven" } };
 
         internal static string Display(string itemName)
@@ -26,7 +26,7 @@ namespace SeldaVel
 
         // Hard-blocked, not a weight ceiling. These items never enter any
         // pool, at any weight, whatever the user sets in the file.
-        internal static readonly HashSet<string> Blocked = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase)
+        internal static readonly HashSet<string> Blocked = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         { "ScoutsHonor", "Pirate Compass", "Compass", "Dynamite", "Parasol Roots Variant" };
         internal static readonly string[] BlockedPrefix = { "Guidebook", "PirateCompass" };
         /// <summary>
@@ -38,7 +38,7 @@ namespace SeldaVel
             if (name == null) return false;
             if (Blocked.Contains(name)) return true;
             for (int i = 0; i < BlockedPrefix.Length; i++)
-                if (name.StartsWith(BlockedPrefix[i], System.StringComparison.OrdinalIgnoreCase)) return true;
+                if (name.StartsWith(BlockedPrefix[i], StringComparison.OrdinalIgnoreCase)) return true;
             return false;
         }
 
@@ -179,7 +179,7 @@ namespace SeldaVel
 
                 // The file is written as UTF-8 with a byte-order mark, which keeps the non-ASCII
                 // header characters readable.
-                File.WriteAllText(_path, sb.ToString(), new System.Text.UTF8Encoding(true));
+                File.WriteAllText(_path, sb.ToString(), new UTF8Encoding(true));
                 Loaded = true;
                 Plugin.Log.LogInfo("[KLP] " + rows.Count + " item(s) written to " + FILE + ".");
             }
