@@ -14,7 +14,7 @@ namespace SeldaVel;
 /// </summary>
 internal static class Core
 {
-    // ---- allowed = every id that Vanilla could give, per #2 -------------------
+    // ---- allowed = every id that Vanilla could give ---------------------------
     internal static readonly Dictionary<ushort, int> AllowedVanilla = new();
     internal static readonly Dictionary<ushort, string> NameOfId = new();
     internal static readonly Dictionary<string, ushort> IdOfName = new(StringComparer.Ordinal);
@@ -78,9 +78,9 @@ internal static class Core
             }
             if (_tfaActiveProp != null) return (bool)_tfaActiveProp.GetValue(null, null);
             // fallback: the apocalypse sets the room property "APO": true
-            if (Photon.Pun.PhotonNetwork.InRoom && Photon.Pun.PhotonNetwork.CurrentRoom != null
-                && Photon.Pun.PhotonNetwork.CurrentRoom.CustomProperties != null
-                && Photon.Pun.PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue("APO", out var a) && a is bool) return (bool)a;
+            if (PhotonNetwork.InRoom && PhotonNetwork.CurrentRoom != null
+                && PhotonNetwork.CurrentRoom.CustomProperties != null
+                && PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue("APO", out var a) && a is bool) return (bool)a;
         }
         catch { }
         // Any exception, or neither source answering, counts as switched off, so the tank stays
@@ -165,7 +165,7 @@ internal static class Core
         // apply pending category defaults now that the items are known
         Cats.FlushPendingDefaults();
 
-        // #10: first the last used preset, then the saved file, then the bundled default
+        // first the last used preset, then the saved file, then the bundled default
         if (!_startApplied)
         {
             // This is set before the attempt, so a start state that throws is not retried on later
@@ -202,7 +202,7 @@ internal static class Core
             catch (Exception e) { Plugin.Log.LogError("[KLP] start state: " + e); }
         }
 
-        // the template file is the user's editable copy (#5): one number per item. It is only
+        // the template file is the user's editable copy: one number per item. It is only
         // rewritten when the weights were not loaded or a new item name appears.
         var liveNames = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         // The keys ignore case, so two names that differ only in case leave one entry, holding the
@@ -222,7 +222,7 @@ internal static class Core
         Reapply();
         Obs.Raw($"[KLP-BASE] {AllowedVanilla.Count} Item(s) stehen in Vanilla-Pools, davon {Candidates.Count} nach deinen Gewichten erlaubt" + (Ready ? "." : " - ZU WENIG, der Randomizer bleibt aus und Vanilla laeuft weiter."));
 
-        // read the game's own solo-filter flag from every item (#7): `banInSolo` is vanilla
+        // read the game's own solo-filter flag from every item: `banInSolo` is vanilla
         // behaviour and keeps a banned item out of solo games.
         try
         {
