@@ -364,9 +364,9 @@ namespace SeldaVel
             Dictionary<string, int> pendingDef =
                 new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 
-            foreach (string raw0 in source)
+            foreach (string raw in source)
             {
-                string line = raw0.Trim();
+                string line = raw.Trim();
                 if (line.Length == 0 || line[0] == '#') { continue; }
 
                 if (line[0] == '[' && line[line.Length - 1] == ']')
@@ -494,9 +494,9 @@ namespace SeldaVel
                 // applied later by Harvest as the log message states.
                 if (Core.NameOfId.Count == 0)
                 {
-                    foreach (var kv2 in pendingDef)
+                    foreach (var kv in pendingDef)
                     {
-                        Cats.PendingDef[kv2.Key] = kv2.Value;
+                        Cats.PendingDef[kv.Key] = kv.Value;
                     }
                     Plugin.Log.LogWarning("[ELTATEC] " + pendingDef.Count +
                                           " tab default(s) deferred - item list not built yet, " +
@@ -504,9 +504,9 @@ namespace SeldaVel
                 }
                 else
                 {
-                    foreach (var kv2 in pendingDef)
+                    foreach (var kv in pendingDef)
                     {
-                        Cats.ApplyDefaultTo(kv2.Key, kv2.Value);
+                        Cats.ApplyDefaultTo(kv.Key, kv.Value);
                     }
                 }
             }

@@ -177,15 +177,15 @@ internal static class Core
                 // A null setting counts as empty. The match ignores case, but the preset is loaded
                 // under its stored spelling.
                 string want = (Plugin.LastPreset.Value ?? "").Trim();
-                string go = null;
+                string preset = null;
                 if (want.Length > 0)
                     foreach (var n in known)
-                        if (string.Equals(n, want, StringComparison.OrdinalIgnoreCase)) { go = n; break; }
+                        if (string.Equals(n, want, StringComparison.OrdinalIgnoreCase)) { preset = n; break; }
 
-                if (go != null)
+                if (preset != null)
                 {
-                    Obs.Raw($"[KLP-START] zuletzt benutztes Preset '{go}' geladen");
-                    CatFile.LoadPreset(go);
+                    Obs.Raw($"[KLP-START] zuletzt benutztes Preset '{preset}' geladen");
+                    CatFile.LoadPreset(preset);
                 }
                 // A weights file that was read counts as the user's own settings too, so its
                 // numbers are not reset to the default.

@@ -263,7 +263,7 @@ namespace SeldaVel
                 if (amt <= 1f)
                 {
                     // Diagnose: Gepaeck, das trotz erhoehter Gepaeck-Menge ohne Zusatz bleibt.
-                    if (__instance is Luggage && amt <= 1f && Cats.AmountOf("Luggage") > 1f)
+                    if (__instance is Luggage && Cats.AmountOf("Luggage") > 1f)
                         Obs.Say("[ELTATEC-MENGE!] " + __instance.GetType().Name + " (\"" +
                                   (__instance.gameObject != null ? __instance.gameObject.name : "?") +
                                   "\") wurde als \"" + cat + "\" eingeordnet, Menge " + amt +

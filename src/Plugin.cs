@@ -764,13 +764,13 @@ namespace SeldaVel
             y += 32;
 
             // tab switch: Options pop-up on the left, Presets on the right (both close the other)
-            float hwB = (w - 15) / 4;
-            if (TintBtn(new Rect(x0, y, hwB, LH), "Options" + (_optionsOpen ? "  ▾" : ""), _optionsOpen ? ColOn : ColOff))
+            float bw = (w - 15) / 4;
+            if (TintBtn(new Rect(x0, y, bw, LH), "Options" + (_optionsOpen ? "  ▾" : ""), _optionsOpen ? ColOn : ColOff))
             {
                 _optionsOpen = !_optionsOpen;
                 if (_optionsOpen) _presetOpen = false;
             }
-            if (TintBtn(new Rect(x0 + hwB + 5, y, hwB, LH), "Presets" + (_presetOpen ? "  ▾" : ""), _presetOpen ? ColOn : ColOff))
+            if (TintBtn(new Rect(x0 + bw + 5, y, bw, LH), "Presets" + (_presetOpen ? "  ▾" : ""), _presetOpen ? ColOn : ColOff))
             {
                 _presetOpen = !_presetOpen;
                 if (_presetOpen) _optionsOpen = false;
@@ -1022,12 +1022,12 @@ namespace SeldaVel
             if (TintBtn(new Rect(cX0, y, LH, LH), "−", ColOff)) StepAll(-1);
             GUI.Label(new Rect(cX0 + 24, y, 38, LH), "ALL", _sNum);
             if (TintBtn(new Rect(cX0 + 64, y, LH, LH), "+", ColOn)) StepAll(+1);
-            for (int q2 = 0; q2 < QuickSteps.Length; q2++)
+            for (int k = 0; k < QuickSteps.Length; k++)
             {
                 // The −1 entry becomes the top value, 20.
-                int qv = QuickSteps[q2] < 0 ? Cats.MAX_WEIGHT : QuickSteps[q2];
+                int qv = QuickSteps[k] < 0 ? Cats.MAX_WEIGHT : QuickSteps[k];
                 // The 0 button is coloured as "zero", the 20 button as "on", the rest as neutral.
-                if (TintBtn(new Rect(cX0 + QUICK_X + q2 * QUICK_STEP, y, 28, LH), qv.ToString(), qv == 0 ? ColZero : qv >= Cats.MAX_WEIGHT ? ColOn : ColOff)) DoAll(qv);
+                if (TintBtn(new Rect(cX0 + QUICK_X + k * QUICK_STEP, y, 28, LH), qv.ToString(), qv == 0 ? ColZero : qv >= Cats.MAX_WEIGHT ? ColOn : ColOff)) DoAll(qv);
             }
             y += TH + 13;
 
@@ -1085,10 +1085,10 @@ namespace SeldaVel
                 GUI.Label(new Rect(cX + 24, ry, 38, rowH), wVal.ToString(), _sNum);
                 if (TintBtn(new Rect(cX + 64, rowCY, LH, 19), "+", ColOn)) SetWeight(name, wVal + 1);
 
-                for (int q3 = 0; q3 < QuickSteps.Length; q3++)
+                for (int k = 0; k < QuickSteps.Length; k++)
                 {
-                    int qv = QuickSteps[q3] < 0 ? Cats.MAX_WEIGHT : QuickSteps[q3];
-                    if (TintBtn(new Rect(cX + QUICK_X + q3 * QUICK_STEP, rowCY, 28, 19), qv.ToString(), qv == 0 ? ColZero : qv >= Cats.MAX_WEIGHT ? ColOn : ColOff)) SetWeight(name, qv);
+                    int qv = QuickSteps[k] < 0 ? Cats.MAX_WEIGHT : QuickSteps[k];
+                    if (TintBtn(new Rect(cX + QUICK_X + k * QUICK_STEP, rowCY, 28, 19), qv.ToString(), qv == 0 ? ColZero : qv >= Cats.MAX_WEIGHT ? ColOn : ColOff)) SetWeight(name, qv);
                 }
 
                 // Zero-weight rows show "-" in place of 0.0%.
