@@ -801,16 +801,16 @@ namespace SeldaVel
 
             // category tabs - ONE row per level, at most 8 per row.  A sub row lists its own
             // parent group on the left; root tabs show "▸" on the ones that have children.
-            var parentKeys = new[] { "Mesa", "Gloom", "Wall Object", "Beehive", "Capybara", "NestCaldera", "Guidebook-Pages", "Flare Box" };
-            var parentShown    = new[] { "Mesa", "Gloom", "Wall Object", "Beehive", "Capybara", "NestCaldera", "Guide Pages", "Flare Box" };
+            var parentKeys  = new[] { "Mesa", "Gloom", "Wall Object", "Beehive", "Capybara", "NestCaldera", "Guidebook-Pages", "Flare Box" };
+            var parentShown = new[] { "Mesa", "Gloom", "Wall Object", "Beehive", "Capybara", "NestCaldera", "Guide Pages", "Flare Box" };
 
             // A saved or leftover "Other" selection is sent to Global and the scroll is reset,
             // since no tab shows it.
             if (string.Equals(_cat, "Other", StringComparison.OrdinalIgnoreCase)) { _cat = "Global"; _scroll = Vector2.zero; }
 
             // OTHER row removed.  The id "Other" is mapped back to Global.
-            var catKeys = new[] { "Global", "Luggage", "Campfire", "Trees", "Bushes", "Vines", "Mushroom Clusters", "Shore" };
-            var catShown    = new[] { "Global", "Luggages", "Campfire", "Trees", "Bushes", "Vines", "Clusters", "Shore" };
+            var catKeys  = new[] { "Global", "Luggage", "Campfire", "Trees", "Bushes", "Vines", "Mushroom Clusters", "Shore" };
+            var catShown = new[] { "Global", "Luggages", "Campfire", "Trees", "Bushes", "Vines", "Clusters", "Shore" };
             var extras    = new string[0];
             int rowMax = Mathf.Max(catKeys.Length,
                                    Mathf.Max(parentKeys.Length, extras.Length));
